@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 namespace DysonShellOptimizer
 {
