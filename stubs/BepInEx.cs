@@ -74,7 +74,8 @@ namespace BepInEx.Configuration
 
         public T Value { get; set; }
 
-        internal string Text => TypeDescriptor.GetConverter(typeof(T)).ConvertToInvariantString(Value);
+        // Written as the user would type it: true/false, numbers in the invariant culture.
+        internal string Text => Value is bool ? Value.ToString().ToLowerInvariant() : TypeDescriptor.GetConverter(typeof(T)).ConvertToInvariantString(Value);
     }
 
     // A file of "[Section]" headers, "## description" comments and "Key = Value" lines.

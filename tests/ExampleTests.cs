@@ -1,0 +1,35 @@
+using System;
+using System.IO;
+using DysonShellOptimizer.Example;
+using Xunit;
+
+namespace DysonShellOptimizer.Tests
+{
+    public class ExampleTests
+    {
+        [Fact]
+        public void StartPastesFreesAndRegeneratesOnDraw()
+        {
+            File.Delete(PluginLoadTests.ConfigPath);
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            int exitCode;
+            try
+            {
+                exitCode = Program.Main(new[] { "40" });
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            string text = output.ToString();
+            Assert.Equal(0, exitCode);
+            Assert.Contains("after paste: shells=40 with verts=0 vertices=0 with mesh=0 released=True", text);
+            Assert.Contains("[Geometry] regenerated 40 shells on demand", text);
+            Assert.Matches("after draw: shells=40 with verts=40 vertices=[1-9][0-9]* with mesh=40 released=False", text);
+            Assert.Equal(2, Program.Main(new[] { "0" }));
+        }
+    }
+}
