@@ -715,7 +715,9 @@ internal static class GeometryCore
         shell.vkeys = vkeys;
         shell.indices = indices;
         shell.vAdjs = vadjs;
-        shell.vertAttr = vertAttr;
+        // The slot's array is reused by the next shell, so the shell keeps its own copy.
+        shell.vertAttr = new int[vertexCount];
+        Array.Copy(vertAttr, shell.vertAttr, vertexCount);
         shell.vertsq = array7;
         shell.vertsqOffset = array6;
         shell.vertexCount = vertexCount;
