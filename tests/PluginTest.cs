@@ -35,6 +35,10 @@ namespace DysonShellOptimizer.Tests
             return Paste(sphere, sphere.AddLayer(4000f, Quaternion.identity, 0.01f), shellCount);
         }
 
+        // The vertex data a shell's generation produces, for comparing two generations.
+        protected static object[] Geometry(DysonShell shell) =>
+            new object[] { shell.verts, shell.uvs, shell.uv2s, shell.vertsq, shell.vertAttr, shell.vertsqOffset };
+
         protected static string CaptureConsole(Action action)
         {
             TextWriter console = Console.Out;
