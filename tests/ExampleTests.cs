@@ -10,7 +10,7 @@ namespace DysonShellOptimizer.Tests
         [Fact]
         public void StartPastesFreesAndRegeneratesOnDraw()
         {
-            File.Delete(PluginLoadTests.ConfigPath);
+            PluginTest.DeleteConfig();
             TextWriter console = Console.Out;
             StringWriter output = new StringWriter();
             Console.SetOut(output);

@@ -13,8 +13,17 @@ namespace DysonShellOptimizer.Tests
 
         protected PluginTest()
         {
-            File.Delete(PluginLoadTests.ConfigPath);
+            DeleteConfig();
             plugin = new GameObject("loader").AddComponent<DysonShellOptimizerPlugin>();
+        }
+
+        // Each load starts from the default settings.
+        internal static void DeleteConfig()
+        {
+            if (File.Exists(PluginLoadTests.ConfigPath))
+            {
+                File.Delete(PluginLoadTests.ConfigPath);
+            }
         }
 
         public void Dispose()
