@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using DysonShellOptimizer.Example;
 using Xunit;
 
@@ -11,20 +9,9 @@ namespace DysonShellOptimizer.Tests
         public void StartPastesFreesAndRegeneratesOnDraw()
         {
             PluginTest.DeleteConfig();
-            TextWriter console = Console.Out;
-            StringWriter output = new StringWriter();
-            Console.SetOut(output);
-            int exitCode;
-            try
-            {
-                exitCode = Program.Main(new[] { "40" });
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
+            int exitCode = -1;
+            string text = PluginTest.CaptureConsole(() => exitCode = Program.Main(new[] { "40" }));
 
-            string text = output.ToString();
             Assert.Equal(0, exitCode);
             Assert.Contains("after paste: shells=40 with verts=0 vertices=0 with mesh=0 released=True", text);
             Assert.Contains("[Geometry] regenerated 40 shells on demand", text);

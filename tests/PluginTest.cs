@@ -48,7 +48,7 @@ namespace DysonShellOptimizer.Tests
         protected static object[] Geometry(DysonShell shell) =>
             new object[] { shell.verts, shell.uvs, shell.uv2s, shell.vertsq, shell.vertAttr, shell.vertsqOffset };
 
-        protected static string CaptureConsole(Action action)
+        internal static string CaptureConsole(Action action)
         {
             TextWriter console = Console.Out;
             StringWriter output = new StringWriter();
