@@ -88,7 +88,8 @@ namespace DysonShellOptimizer
                 node.ImportAsBlueprint(r, sphere, layer.id);
                 if (node.id != i) throw new Exception("node id doesn't match!");
                 layer.nodePool[i] = node;
-                sphere.AddDysonNodeRData(layer.nodePool[i], false);
+                // Without the batch upload each node is uploaded as it is added.
+                sphere.AddDysonNodeRData(layer.nodePool[i], DysonShellOptimizerPlugin.BatchNodeBufferUpload == null || !DysonShellOptimizerPlugin.BatchNodeBufferUpload.Value);
             }
             for (int i = 0; i < layer.nodeRecycleCursor; i++)
                 layer.nodeRecycle[i] = r.ReadInt32();
@@ -293,7 +294,7 @@ namespace DysonShellOptimizer
 
         private static void FlushNodeBuffer(DysonSphere sphere)
         {
-            // When disabled or unbound, no upload happens here.
+            // When disabled or unbound, each node was already uploaded as it was added.
             if (DysonShellOptimizerPlugin.BatchNodeBufferUpload == null ||
                 !DysonShellOptimizerPlugin.BatchNodeBufferUpload.Value)
             {

@@ -104,10 +104,10 @@ namespace DysonShellOptimizer.Tests
         }
 
         [Fact]
-        public void NodeBufferHoldsThePastedNodesOnlyWithBatchUpload()
+        public void NodeBufferHoldsThePastedNodesWithOrWithoutBatchUpload()
         {
             Assert.Equal(Enumerable.Range(1, 12), UploadedNodeIds(batchUpload: true));
-            Assert.Empty(UploadedNodeIds(batchUpload: false));
+            Assert.Equal(Enumerable.Range(1, 12), UploadedNodeIds(batchUpload: false));
         }
 
         private int[] UploadedNodeIds(bool batchUpload)
