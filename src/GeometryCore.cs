@@ -79,7 +79,7 @@ internal static class GeometryCore
     private static readonly AccessTools.FieldRef<DysonShell, bool> RefClockwise = AccessTools.FieldRefAccess<DysonShell, bool>("clockwise");
 
     // sqrt(3)/2
-    private const double Sqrt3 = 0.8660254037844386;
+    private const double HalfSqrt3 = 0.8660254037844386;
 
     private const double RayX = 0.915662593339561;
     private const double RayY = 0.40194777665596015;
@@ -101,16 +101,16 @@ internal static class GeometryCore
         }
         // The centre is the length-weighted mean of the frame midpoints, later projected onto the
         // sphere.
-        VectorLF3 vectorLF = VectorLF3.zero;
-        double num = 0.0;
+        VectorLF3 weightedSum = VectorLF3.zero;
+        double totalLength = 0.0;
         List<DysonFrame> frames = shell.frames;
         for (int i = 0; i < frames.Count; i++)
         {
-            DysonFrame dysonFrame = frames[i];
-            float num2 = Vector3.Distance(dysonFrame.nodeA.pos, dysonFrame.nodeB.pos);
-            VectorLF3 vectorLF2 = (VectorLF3)(dysonFrame.nodeA.pos + dysonFrame.nodeB.pos) * 0.5;
-            vectorLF += vectorLF2 * (double)num2;
-            num += num2;
+            DysonFrame frame = frames[i];
+            float frameLength = Vector3.Distance(frame.nodeA.pos, frame.nodeB.pos);
+            VectorLF3 midpoint = (VectorLF3)(frame.nodeA.pos + frame.nodeB.pos) * 0.5;
+            weightedSum += midpoint * (double)frameLength;
+            totalLength += frameLength;
         }
         double radius = 1.0;
         for (int j = 0; j < polyCount; j++)
@@ -121,76 +121,76 @@ internal static class GeometryCore
             radius = Math.Round(radius * 10) / 10;
             polygon[j] = polygon[j].normalized * radius;
         }
-        VectorLF3 center = vectorLF / num;
-        VectorLF3 vectorLF3 = center.normalized;
-        center = vectorLF3 * radius;
-        float num3 = 0f;
+        VectorLF3 center = weightedSum / totalLength;
+        VectorLF3 centerDir = center.normalized;
+        center = centerDir * radius;
+        float maxDistance = 0f;
         for (int k = 0; k < polyCount; k++)
         {
-            float num4 = Vector3.Distance(center, polygon[k]);
-            if (num4 > num3)
+            float distance = Vector3.Distance(center, polygon[k]);
+            if (distance > maxDistance)
             {
-                num3 = num4;
+                maxDistance = distance;
             }
         }
         // Grid scale grows with the radius and is never below 1. Radius 4000 gives 1 + 0.5 → 1;
         // radius 16000 gives 2.83 + 0.5 → 3. With scale 3, gridSize is 240 and cpPerVertex is 18.
-        int num5 = (int)(Math.Pow(radius / 4000.0, 0.75) + 0.5);
-        if (num5 < 1)
+        int gridScale = (int)(Math.Pow(radius / 4000.0, 0.75) + 0.5);
+        if (gridScale < 1)
         {
-            num5 = 1;
+            gridScale = 1;
         }
-        float num6 = (float)num5 * 80f;
-        int num7 = num5 * num5 * 2;
-        // Lattice half-extent in cells: the farthest polygon vertex divided by Sqrt3 (the
+        float gridSize = gridScale * 80f;
+        int cpPerVertex = gridScale * gridScale * 2;
+        // Lattice half-extent in cells: the farthest polygon vertex divided by HalfSqrt3 (the
         // sqrt(3)/2 constant) and by the grid size, plus a margin. Distance 1000 at grid size 80
         // gives 1000 / 0.866 / 80 + 2.5 = 16.9 → 16, so side is 33 and cells is 1089.
-        int num8 = (int)((double)num3 / Sqrt3 / (double)num6 + 2.5);
+        int halfExtent = (int)(maxDistance / HalfSqrt3 / gridSize + 2.5);
         // When the centre direction lies along up, the cross product vanishes and a fixed z axis
         // is used instead.
-        VectorLF3 vectorLF4 = VectorLF3.Cross(vectorLF3, Vector3.up).normalized;
-        if (vectorLF4.magnitude < 0.1)
+        VectorLF3 xaxis = VectorLF3.Cross(centerDir, Vector3.up).normalized;
+        if (xaxis.magnitude < 0.1)
         {
-            vectorLF4 = new VectorLF3(0f, 0f, 1f);
+            xaxis = new VectorLF3(0f, 0f, 1f);
         }
-        VectorLF3 vectorLF5 = VectorLF3.Cross(vectorLF4, vectorLF3).normalized;
-        VectorLF3 raydir = vectorLF4 * RayX + vectorLF5 * RayY;
-        VectorLF3 w1axis = vectorLF4 * (0.5 * (double)num6) - vectorLF5 * (Sqrt3 * (double)num6);
-        VectorLF3 vectorLF8 = vectorLF4 * (0.5 * (double)num6) + vectorLF5 * (Sqrt3 * (double)num6);
-        VectorLF3 w0axis = vectorLF4 * (double)num6;
-        VectorLF3 vectorLF9 = vectorLF5 * ((double)num6 * InvSqrt3 * 0.5) - vectorLF4 * ((double)num6 * 0.5);
-        VectorLF3 vectorLF10 = vectorLF5 * ((double)num6 * InvSqrt3 * 0.5) + vectorLF4 * ((double)num6 * 0.5);
-        VectorLF3 t2axis = vectorLF5 * ((double)num6 / Sqrt3 * 0.5);
-        VectorLF3[] array = new VectorLF3[polyCount];
-        double[] array2 = new double[polyCount];
+        VectorLF3 yaxis = VectorLF3.Cross(xaxis, centerDir).normalized;
+        VectorLF3 raydir = xaxis * RayX + yaxis * RayY;
+        VectorLF3 w1axis = xaxis * (0.5 * gridSize) - yaxis * (HalfSqrt3 * gridSize);
+        VectorLF3 w2axis = xaxis * (0.5 * gridSize) + yaxis * (HalfSqrt3 * gridSize);
+        VectorLF3 w0axis = xaxis * (double)gridSize;
+        VectorLF3 t1axis = yaxis * (gridSize * InvSqrt3 * 0.5) - xaxis * (gridSize * 0.5);
+        VectorLF3 t2axis = yaxis * (gridSize * InvSqrt3 * 0.5) + xaxis * (gridSize * 0.5);
+        VectorLF3 t0axis = yaxis * (gridSize / HalfSqrt3 * 0.5);
+        VectorLF3[] polyn = new VectorLF3[polyCount];
+        double[] polynu = new double[polyCount];
         for (int l = 0; l < polyCount; l++)
         {
-            VectorLF3 vectorLF11 = polygon[l];
-            VectorLF3 vectorLF12 = polygon[(l + 1) % polyCount];
+            VectorLF3 edgeStart = polygon[l];
+            VectorLF3 edgeEnd = polygon[(l + 1) % polyCount];
             // Normal of the plane through the origin and edge l's two vertices. polynu holds its
             // dot product with raydir, the denominator of every ray-plane test here and in
             // IsPointInShell.
-            array[l] = VectorLF3.Cross(vectorLF11, vectorLF12).normalized;
-            array2[l] = array[l].x * raydir.x + array[l].y * raydir.y + array[l].z * raydir.z;
+            polyn[l] = VectorLF3.Cross(edgeStart, edgeEnd).normalized;
+            polynu[l] = polyn[l].x * raydir.x + polyn[l].y * raydir.y + polyn[l].z * raydir.z;
         }
         // Writes the results into the shell's private fields through Harmony field refs.
-        RefRadius.Invoke(shell) = radius;
-        RefCenter.Invoke(shell) = center;
-        RefXAxis.Invoke(shell) = vectorLF4;
-        RefYAxis.Invoke(shell) = vectorLF5;
-        RefW0Axis.Invoke(shell) = w0axis;
-        RefW1Axis.Invoke(shell) = w1axis;
-        RefW2Axis.Invoke(shell) = vectorLF8;
-        RefT0Axis.Invoke(shell) = t2axis;
-        RefT1Axis.Invoke(shell) = vectorLF9;
-        RefT2Axis.Invoke(shell) = vectorLF10;
-        RefRayDir.Invoke(shell) = raydir;
-        RefPolyn.Invoke(shell) = array;
-        RefPolynu.Invoke(shell) = array2;
-        shell.gridScale = num5;
-        shell.gridSize = num6;
-        shell.cpPerVertex = num7;
-        int side = 2 * num8 + 1;
+        RefRadius(shell) = radius;
+        RefCenter(shell) = center;
+        RefXAxis(shell) = xaxis;
+        RefYAxis(shell) = yaxis;
+        RefW0Axis(shell) = w0axis;
+        RefW1Axis(shell) = w1axis;
+        RefW2Axis(shell) = w2axis;
+        RefT0Axis(shell) = t0axis;
+        RefT1Axis(shell) = t1axis;
+        RefT2Axis(shell) = t2axis;
+        RefRayDir(shell) = raydir;
+        RefPolyn(shell) = polyn;
+        RefPolynu(shell) = polynu;
+        shell.gridScale = gridScale;
+        shell.gridSize = gridSize;
+        shell.cpPerVertex = cpPerVertex;
+        int side = 2 * halfExtent + 1;
         int cells = side * side;
         // Buffers only grow. A smaller shell reuses larger arrays and works on the first cells
         // entries.
@@ -202,7 +202,7 @@ internal static class GeometryCore
         byte[] kind = slot.Kind;
         float[] pos = slot.Pos;
         int[] rowCount = slot.RowCount;
-        double halfGrid = (double)num6 * 0.5;
+        double halfGrid = gridSize * 0.5;
         ParallelOptions opts = new ParallelOptions { MaxDegreeOfParallelism = DegreeOfParallelism };
 
         // Reset the previous Generate's results (clears don't reallocate)
@@ -213,15 +213,15 @@ internal static class GeometryCore
         // cells.
         Parallel.For(0, side, opts, mi =>
         {
-            int i = mi - num8;
+            int i = mi - halfExtent;
             int rowTotal = 0;
             for (int t = 0; t < side; t++)
             {
-                int j = t - num8;
-                int side2 = i - j;
-                // Drops cells with |i - j| > num8, trimming the square of indices to a hexagon of
-                // lattice points.
-                if (side2 > num8 || side2 < -num8)
+                int j = t - halfExtent;
+                int diagonal = i - j;
+                // Drops cells with |i - j| > halfExtent, trimming the square of indices to a
+                // hexagon of lattice points.
+                if (diagonal > halfExtent || diagonal < -halfExtent)
                 {
                     continue;
                 }
@@ -230,36 +230,36 @@ internal static class GeometryCore
                 spot.y = center.y + w0axis.y * i - w1axis.y * j;
                 spot.z = center.z + w0axis.z * i - w1axis.z * j;
                 // Scales the flat lattice point back onto the sphere of the shell radius.
-                double value = radius / Math.Sqrt(spot.x * spot.x + spot.y * spot.y + spot.z * spot.z);
-                spot.x *= value;
-                spot.y *= value;
-                spot.z *= value;
+                double scale = radius / Math.Sqrt(spot.x * spot.x + spot.y * spot.y + spot.z * spot.z);
+                spot.x *= scale;
+                spot.y *= scale;
+                spot.z *= scale;
                 int crossings = 0;
                 for (int k = 0; k < polyCount; k++)
                 {
                     // Distance along raydir from the cell to edge k's plane through the origin,
-                    // found by solving polyn·(spot + t·raydir) = 0. Only hits ahead of the cell (t
-                    // >= 0) count. The hit is pushed back onto the sphere and counts when it falls
+                    // found by solving polyn·(spot + t·raydir) = 0. Only hits ahead of the cell
+                    // (t >= 0) count. The hit is pushed back onto the sphere and counts when it falls
                     // between the edge's two vertices, where their offsets from it point apart
                     // (negative dot product).
-                    double value2 = -(array[k].x * spot.x + array[k].y * spot.y + array[k].z * spot.z) / array2[k];
-                    if (value2 >= 0.0)
+                    double rayDistance = -(polyn[k].x * spot.x + polyn[k].y * spot.y + polyn[k].z * spot.z) / polynu[k];
+                    if (rayDistance >= 0.0)
                     {
-                        VectorLF3 value3 = default;
-                        value3.x = spot.x + value2 * raydir.x;
-                        value3.y = spot.y + value2 * raydir.y;
-                        value3.z = spot.z + value2 * raydir.z;
-                        VectorLF3 vectorLF23 = new VectorLF3(value3.x, value3.y, value3.z).normalized;
-                        vectorLF23.x *= radius;
-                        vectorLF23.y *= radius;
-                        vectorLF23.z *= radius;
-                        VectorLF3 value4 = polygon[k] - vectorLF23;
-                        VectorLF3 vectorLF24 = polygon[(k + 1) % polyCount] - vectorLF23;
-                        double num25 = value4.x * vectorLF24.x + value4.y * vectorLF24.y + value4.z * vectorLF24.z;
+                        VectorLF3 hit = default;
+                        hit.x = spot.x + rayDistance * raydir.x;
+                        hit.y = spot.y + rayDistance * raydir.y;
+                        hit.z = spot.z + rayDistance * raydir.z;
+                        VectorLF3 hitOnSphere = hit.normalized;
+                        hitOnSphere.x *= radius;
+                        hitOnSphere.y *= radius;
+                        hitOnSphere.z *= radius;
+                        VectorLF3 toStart = polygon[k] - hitOnSphere;
+                        VectorLF3 toEnd = polygon[(k + 1) % polyCount] - hitOnSphere;
+                        double dot = toStart.x * toEnd.x + toStart.y * toEnd.y + toStart.z * toEnd.z;
                         // A hit exactly on polygon[k] counts. A hit on the next vertex does not,
                         // because there the product is zero without the first vector being zero.
                         // So a ray through a shared corner is counted once, not twice.
-                        if (num25 < 0.0 || (num25 == 0.0 && value4.x == 0.0 && value4.y == 0.0 && value4.z == 0.0))
+                        if (dot < 0.0 || (dot == 0.0 && toStart.x == 0.0 && toStart.y == 0.0 && toStart.z == 0.0))
                         {
                             crossings++;
                         }
@@ -279,36 +279,36 @@ internal static class GeometryCore
                 // halfGrid from a plane are rejected before any square root.
                 for (int l = 0; l < polyCount; l++)
                 {
-                    VectorLF3 vectorLF26 = polygon[l];
-                    VectorLF3 vectorLF27 = array[l];
-                    VectorLF3 vectorLF28 = spot - vectorLF26;
-                    double num26 = vectorLF27.x * vectorLF28.x + vectorLF27.y * vectorLF28.y + vectorLF27.z * vectorLF28.z;
-                    double num27 = Math.Abs(num26);
-                    if (num27 > halfGrid)
+                    VectorLF3 edgeStart = polygon[l];
+                    VectorLF3 normal = polyn[l];
+                    VectorLF3 offset = spot - edgeStart;
+                    double planeDistance = normal.x * offset.x + normal.y * offset.y + normal.z * offset.z;
+                    double absPlaneDistance = Math.Abs(planeDistance);
+                    if (absPlaneDistance > halfGrid)
                     {
                         continue;
                     }
-                    VectorLF3 vectorLF29 = polygon[(l + 1) % polyCount];
-                    VectorLF3 value5 = spot - vectorLF27 * num26;
-                    VectorLF3 vectorLF30 = vectorLF29 - vectorLF26;
-                    double magnitude = vectorLF30.magnitude;
-                    VectorLF3 vectorLF31 = vectorLF30 / magnitude;
-                    VectorLF3 vectorLF32 = value5 - vectorLF26;
-                    double num28 = vectorLF31.x * vectorLF32.x + vectorLF31.y * vectorLF32.y + vectorLF31.z * vectorLF32.z;
-                    double num29;
-                    if (num28 < 0.0)
+                    VectorLF3 edgeEnd = polygon[(l + 1) % polyCount];
+                    VectorLF3 projected = spot - normal * planeDistance;
+                    VectorLF3 edge = edgeEnd - edgeStart;
+                    double edgeLength = edge.magnitude;
+                    VectorLF3 edgeDir = edge / edgeLength;
+                    VectorLF3 projectedOffset = projected - edgeStart;
+                    double along = edgeDir.x * projectedOffset.x + edgeDir.y * projectedOffset.y + edgeDir.z * projectedOffset.z;
+                    double edgeDistance;
+                    if (along < 0.0)
                     {
-                        num29 = vectorLF28.magnitude;
+                        edgeDistance = offset.magnitude;
                     }
-                    else if (num28 > magnitude)
+                    else if (along > edgeLength)
                     {
-                        num29 = (spot - vectorLF29).magnitude;
+                        edgeDistance = (spot - edgeEnd).magnitude;
                     }
                     else
                     {
-                        num29 = num27;
+                        edgeDistance = absPlaneDistance;
                     }
-                    if (num29 <= halfGrid)
+                    if (edgeDistance <= halfGrid)
                     {
                         kind[cell] = 2;
                         rowTotal++;
@@ -332,7 +332,7 @@ internal static class GeometryCore
         Array.Copy(rowCount, rowCursor, side);
         Parallel.For(0, side, opts, mi =>
         {
-                int i = mi - num8;
+                int i = mi - halfExtent;
                 // Three floats per kept cell. This row's first cell goes at its prefix-sum index.
                 int item = rowCursor[mi] * 3;
                 for (int t = 0; t < side; t++)
@@ -342,15 +342,15 @@ internal static class GeometryCore
                     {
                         continue;
                     }
-                    int j = t - num8;
+                    int j = t - halfExtent;
                     VectorLF3 spot;
                     spot.x = center.x + w0axis.x * i - w1axis.x * j;
                     spot.y = center.y + w0axis.y * i - w1axis.y * j;
                     spot.z = center.z + w0axis.z * i - w1axis.z * j;
-                    double num30 = radius / Math.Sqrt(spot.x * spot.x + spot.y * spot.y + spot.z * spot.z);
-                    pos[item] = (float)(spot.x * num30);
-                    pos[item + 1] = (float)(spot.y * num30);
-                    pos[item + 2] = (float)(spot.z * num30);
+                    double scale = radius / Math.Sqrt(spot.x * spot.x + spot.y * spot.y + spot.z * spot.z);
+                    pos[item] = (float)(spot.x * scale);
+                    pos[item + 1] = (float)(spot.y * scale);
+                    pos[item + 2] = (float)(spot.z * scale);
                     item += 3;
                 }
         });
@@ -365,30 +365,30 @@ internal static class GeometryCore
         int item2 = 0;
         for (int mi = 0; mi < side; mi++)
         {
-            int num31 = mi - num8;
+            int i = mi - halfExtent;
             for (int t = 0; t < side; t++)
             {
                 int cell = mi * side + t;
-                byte num32 = kind[cell];
-                if (num32 != 0)
+                byte cellKind = kind[cell];
+                if (cellKind != 0)
                 {
-                    int num33 = t - num8;
+                    int j = t - halfExtent;
                     // Packs the lattice coordinates into one key: (i + 10000) in the high 16 bits
                     // and (j + 10000) in the low 16. The offset keeps both fields non-negative, so
                     // neighbouring cells differ by plain integer steps. For example, i = 2 and j =
                     // -1 gives (10002 << 16) | 9999.
-                    int key = (num31 + 10000 << 16) | (num33 + 10000);
+                    int key = (i + 10000 << 16) | (j + 10000);
                     Vector3 vector = new Vector3(pos[item2], pos[item2 + 1], pos[item2 + 2]);
                     item2 += 3;
                     vmap[key] = vector;
-                    if (num32 == 2)
+                    if (cellKind == 2)
                     {
                         outvmap[key] = vector;
                     }
                 }
             }
         }
-        BuildVertices(shell, slot, polygon, array, array2, raydir,
+        BuildVertices(shell, slot, polygon, polyn, polynu, raydir,
             radius, vmap, outvmap, ivmap, opts);
     }
 
@@ -429,19 +429,19 @@ internal static class GeometryCore
         {
             vadjs[i] = -1;
         }
-        int num5 = 0;
+        int nextIndex = 0;
         foreach (KeyValuePair<int, Vector3> pair in vmap)
         {
             // Vertex indices follow vmap's enumeration order, and ivmap maps each key back to its
             // index.
-            ivmap[pair.Key] = num5;
-            verts[num5] = pair.Value;
+            ivmap[pair.Key] = nextIndex;
+            verts[nextIndex] = pair.Value;
             // uv2.x is 0 for edge cells (kind 2) and 1 for cells inside the polygon. uv2.y later
             // holds the nearest edge index.
-            uv2[num5].x = outvmap.ContainsKey(pair.Key) ? 0f : 1f;
-            vkeys[num5] = pair.Key;
-            indices[num5] = num5;
-            num5++;
+            uv2[nextIndex].x = outvmap.ContainsKey(pair.Key) ? 0f : 1f;
+            vkeys[nextIndex] = pair.Key;
+            indices[nextIndex] = nextIndex;
+            nextIndex++;
         }
         // The six grid neighbours of each vertex, found by key offset (one row is 1 << 16).
         foreach (KeyValuePair<int, int> entry in ivmap)
@@ -467,74 +467,75 @@ internal static class GeometryCore
         {
             // Any score below twice the radius replaces the best. bestEdge stays -1 if none does,
             // and the winding pass skips such vertices.
-            double radius2 = radius * 2.0;
-            int num11 = -1;
-            VectorLF3 vectorLF2 = verts[i];
+            double bestScore = radius * 2.0;
+            int best = -1;
+            VectorLF3 vertex = verts[i];
             for (int j = 0; j < polyCount; j++)
             {
-                VectorLF3 vectorLF3 = polygon[j];
-                VectorLF3 vectorLF4 = polygon[(j + 1) % polyCount];
-                VectorLF3 vectorLF5 = polyn[j];
-                VectorLF3 vectorLF6 = vectorLF2 - vectorLF3;
-                double num12 = vectorLF5.x * vectorLF6.x + vectorLF5.y * vectorLF6.y + vectorLF5.z * vectorLF6.z;
-                VectorLF3 vectorLF7 = vectorLF2 - vectorLF5 * num12;
-                VectorLF3 vectorLF8 = vectorLF2 - vectorLF4;
-                double num13 = vectorLF5.x * vectorLF8.x + vectorLF5.y * vectorLF8.y + vectorLF5.z * vectorLF8.z;
-                VectorLF3 vectorLF9 = vectorLF4 - vectorLF3;
-                double magnitude = vectorLF9.magnitude;
-                VectorLF3 vectorLF10 = vectorLF9 / magnitude;
-                VectorLF3 vectorLF11 = vectorLF7 - vectorLF3;
-                double num14 = vectorLF10.x * vectorLF11.x + vectorLF10.y * vectorLF11.y + vectorLF10.z * vectorLF11.z;
-                double num15;
-                if (num14 < 0.0)
+                VectorLF3 edgeStart = polygon[j];
+                VectorLF3 edgeEnd = polygon[(j + 1) % polyCount];
+                VectorLF3 normal = polyn[j];
+                VectorLF3 toStart = vertex - edgeStart;
+                double planeDistance = normal.x * toStart.x + normal.y * toStart.y + normal.z * toStart.z;
+                VectorLF3 projected = vertex - normal * planeDistance;
+                VectorLF3 toEnd = vertex - edgeEnd;
+                double endPlaneDistance = normal.x * toEnd.x + normal.y * toEnd.y + normal.z * toEnd.z;
+                VectorLF3 edge = edgeEnd - edgeStart;
+                double edgeLength = edge.magnitude;
+                VectorLF3 edgeDir = edge / edgeLength;
+                VectorLF3 projectedOffset = projected - edgeStart;
+                double along = edgeDir.x * projectedOffset.x + edgeDir.y * projectedOffset.y + edgeDir.z * projectedOffset.z;
+                double score;
+                if (along < 0.0)
                 {
-                    num15 = (vectorLF2 - vectorLF3).magnitude;
+                    score = (vertex - edgeStart).magnitude;
                     // Subtracting a thousandth of the plane distance breaks ties. At a corner
                     // shared by two edges, where the vertex distance is equal, the edge whose
                     // plane the point is farther from scores lower and wins.
-                    num15 -= Math.Abs(num12) * 0.001;
+                    score -= Math.Abs(planeDistance) * 0.001;
                 }
-                else if (num14 > magnitude)
+                else if (along > edgeLength)
                 {
-                    num15 = (vectorLF2 - vectorLF4).magnitude;
-                    num15 -= Math.Abs(num13) * 0.001;
+                    score = (vertex - edgeEnd).magnitude;
+                    score -= Math.Abs(endPlaneDistance) * 0.001;
                 }
                 else
                 {
-                    num15 = Math.Abs(num12);
-                    num15 -= Math.Abs(num12) * 0.001;
+                    score = Math.Abs(planeDistance);
+                    score -= Math.Abs(planeDistance) * 0.001;
                 }
-                if (num15 < radius2)
+                if (score < bestScore)
                 {
-                    radius2 = num15;
-                    num11 = j;
+                    bestScore = score;
+                    best = j;
                 }
             }
-            bestEdge[i] = num11;
+            bestEdge[i] = best;
         });
-        int num8 = 0;
-        int num9 = 0;
+        int positiveSide = 0;
+        int negativeSide = 0;
         for (int k = 0; k < vertexCount; k++)
         {
             uv2[k].y = bestEdge[k];
 
             // Winding sample: for vertices inside the polygon (IsPointInShell), tally on which side
-            // of its nearest edge's plane each one lies (num8/num9). If the positive side
-            // dominates, the shell is wound clockwise. Sampling stops once num8 + num9 reaches 49.
-            if (num8 + num9 >= 49) continue;
-            VectorLF3 vectorLF2 = verts[k];
-            if (!IsPointInShell(vectorLF2, polygon, polyn, polynu, raydir, radius, polyCount))
+            // of its nearest edge's plane each one lies (positiveSide/negativeSide). If the
+            // positive side dominates, the shell is wound clockwise. Sampling stops once
+            // positiveSide + negativeSide reaches 49.
+            if (positiveSide + negativeSide >= 49) continue;
+            VectorLF3 vertex = verts[k];
+            if (!IsPointInShell(vertex, polygon, polyn, polynu, raydir, radius, polyCount))
                 continue;
-            int num3 = bestEdge[k];
-            if (num3 < 0) continue;
-            VectorLF3 vectorLF = vectorLF2 - polygon[num3];
-            double num2 = vectorLF.x * polyn[num3].x + vectorLF.y * polyn[num3].y + vectorLF.z * polyn[num3].z;
+            int nearestEdge = bestEdge[k];
+            if (nearestEdge < 0) continue;
+            VectorLF3 offset = vertex - polygon[nearestEdge];
+            double side = offset.x * polyn[nearestEdge].x + offset.y * polyn[nearestEdge].y + offset.z * polyn[nearestEdge].z;
             // Points within 0.1 of the plane count for neither side.
-            if (num2 > 0.1) num8++;
-            else if (num2 < -0.1) num9++;
+            if (side > 0.1) positiveSide++;
+            else if (side < -0.1) negativeSide++;
         }
         // A tie counts as not clockwise.
-        RefClockwise.Invoke(shell) = num8 > num9;
+        RefClockwise(shell) = positiveSide > negativeSide;
         int nodeCount = shell.nodes.Count;
         if (slot.VertAttr.Length < vertexCount) slot.VertAttr = new int[vertexCount];
         if (slot.PerNode.Length < nodeCount + 1) slot.PerNode = new int[nodeCount + 1];
@@ -549,65 +550,65 @@ internal static class GeometryCore
         int wrap = nodeCount / 2;
         Parallel.For(0, vertexCount, options, i =>
         {
-            Vector3 vector2 = verts[i];
-            double num6 = double.MaxValue;
-            int num51 = 0;
-            int num7 = 0;
+            Vector3 vertex = verts[i];
+            double bestScore = double.MaxValue;
+            int nodeId = 0;
+            int nodeIndex = 0;
 
             // Each node's score adds its cyclic index distance from a fixed per-vertex index.
-            int num4 = i + 479001600;
+            int cycleIndex = i + 479001600;
 
             for (int j = 0; j < nodeCount; j++)
             {
                 // With 6 nodes, wrap is 3. If (i + 479001600) % 6 is 1 and j is 5, then |1 - 5| =
                 // 4 exceeds 3, so the cyclic distance is 6 - 4 = 2.
-                int num10 = num4 % nodeCount - j;
-                if (num10 < 0)
+                int cyclicDistance = cycleIndex % nodeCount - j;
+                if (cyclicDistance < 0)
                 {
-                    num10 = -num10;
+                    cyclicDistance = -cyclicDistance;
                 }
-                if (num10 > wrap)
+                if (cyclicDistance > wrap)
                 {
-                    num10 = nodeCount - num10;
+                    cyclicDistance = nodeCount - cyclicDistance;
                 }
-                double value = (vector2 - shell.nodes[j].pos).sqrMagnitude + (double)num10;
-                if (value < num6)
+                double score = (vertex - shell.nodes[j].pos).sqrMagnitude + cyclicDistance;
+                if (score < bestScore)
                 {
-                    num6 = value;
+                    bestScore = score;
                     // vertAttr holds the node id, while perNode is indexed by the node's list
                     // position j. The ordering pass relies on both.
-                    num51 = shell.nodes[j].id;
-                    num7 = j;
+                    nodeId = shell.nodes[j].id;
+                    nodeIndex = j;
                 }
             }
-            vertAttr[i] = num51;
+            vertAttr[i] = nodeId;
             // Parallel threads share perNode, hence the atomic increment.
-            Interlocked.Increment(ref perNode[num7]);
+            Interlocked.Increment(ref perNode[nodeIndex]);
         });
-        int[] array6 = new int[nodeCount + 1];
+        int[] vertsqOffset = new int[nodeCount + 1];
 
         for (int i = 0; i <= nodeCount; i++)
         {
-            array6[i] = perNode[i];
+            vertsqOffset[i] = perNode[i];
         }
         int total = 0;
-        for (int i = 0; i < array6.Length; i++)
+        for (int i = 0; i < vertsqOffset.Length; i++)
         {
-            total += array6[i];
+            total += vertsqOffset[i];
         }
-        // Turns per-node counts into start offsets. Afterwards array6[l] is the sum of the counts
-        // for the nodes before l, and array6[nodeCount] is vertexCount. The loop runs downward
-        // because each step reads array6[l - 1] before that entry is overwritten. Counts 4, 2, 3
-        // give 0, 4, 6, 9.
-        for (int l = array6.Length - 1; l >= 0; l--)
+        // Turns per-node counts into start offsets. Afterwards vertsqOffset[l] is the sum of the
+        // counts for the nodes before l, and vertsqOffset[nodeCount] is vertexCount. The loop runs
+        // downward because each step reads vertsqOffset[l - 1] before that entry is overwritten.
+        // Counts 4, 2, 3 give 0, 4, 6, 9.
+        for (int l = vertsqOffset.Length - 1; l >= 0; l--)
         {
-            array6[l] = total;
+            vertsqOffset[l] = total;
             if (l > 0)
             {
-                total -= array6[l - 1];
+                total -= vertsqOffset[l - 1];
             }
         }
-        short[] array7 = new short[vertexCount];
+        short[] vertsq = new short[vertexCount];
         if (slot.OpenList.Length < vertexCount) slot.OpenList = new int[vertexCount];
         if (slot.Opened.Length < vertexCount) slot.Opened = new bool[vertexCount];
         if (slot.Marked.Length < vertexCount) slot.Marked = new bool[vertexCount];
@@ -631,75 +632,75 @@ internal static class GeometryCore
         // 2. Fallback: any unmarked vertex of the node left over is appended to fill its run.
         for (int mi = 0; mi < nodeCount; mi++)
         {
-            Vector3 vector3 = shell.nodes[mi].pos;
-            int num52 = shell.nodes[mi].id;
-            float num12 = float.MaxValue;
-            int num13 = -1;
+            Vector3 nodePos = shell.nodes[mi].pos;
+            int nodeId = shell.nodes[mi].id;
+            float nearestSqr = float.MaxValue;
+            int seedVertex = -1;
             // The seed is the node's own vertex nearest the node that has at least one neighbour.
             for (int i3 = 0; i3 < vertexCount; i3++)
             {
-                if (vertAttr[i3] == num52)
+                if (vertAttr[i3] == nodeId)
                 {
-                    bool flag4 = vadjs[i3 * 6] >= 0 || vadjs[i3 * 6 + 1] >= 0 || vadjs[i3 * 6 + 2] >= 0 || vadjs[i3 * 6 + 3] >= 0 || vadjs[i3 * 6 + 4] >= 0 || vadjs[i3 * 6 + 5] >= 0;
-                    if (flag4)
+                    bool hasNeighbour = vadjs[i3 * 6] >= 0 || vadjs[i3 * 6 + 1] >= 0 || vadjs[i3 * 6 + 2] >= 0 || vadjs[i3 * 6 + 3] >= 0 || vadjs[i3 * 6 + 4] >= 0 || vadjs[i3 * 6 + 5] >= 0;
+                    if (hasNeighbour)
                     {
-                        float sqrMagnitude = (verts[i3] - vector3).sqrMagnitude;
-                        if (sqrMagnitude < num12)
+                        float sqrMagnitude = (verts[i3] - nodePos).sqrMagnitude;
+                        if (sqrMagnitude < nearestSqr)
                         {
-                            num12 = sqrMagnitude;
-                            num13 = i3;
+                            nearestSqr = sqrMagnitude;
+                            seedVertex = i3;
                         }
                     }
                 }
             }
-            if (num13 >= 0 && !opened[num13])
+            if (seedVertex >= 0 && !opened[seedVertex])
             {
-                openList[openCount++] = num13;
-                opened[num13] = true;
+                openList[openCount++] = seedVertex;
+                opened[seedVertex] = true;
             }
-            int num14 = array6[mi];
-            int num15 = array6[mi + 1];
-            int num16 = num15 - num14;
-            double num17 = 0.0;
-            bool flag5 = false;
+            int cursor = vertsqOffset[mi];
+            int runEnd = vertsqOffset[mi + 1];
+            int runLength = runEnd - cursor;
+            double emitted = 0.0;
+            bool openListEmpty = false;
             // Runs at least once. For a node with no vertices the seed stays -1, the open list is
             // empty, and the first call returns -1.
             do
             {
-                int num18 = TraverseRandomVertex(num52, ref startSeed, openList, opened, marked, vertAttr, vadjs, ref openCount);
-                if (num18 < 0)
+                int vertex = TraverseRandomVertex(nodeId, ref startSeed, openList, opened, marked, vertAttr, vadjs, ref openCount);
+                if (vertex < 0)
                 {
-                    flag5 = true;
+                    openListEmpty = true;
                     break;
                 }
-                array7[num14++] = (short)num18;
-                num17 += 1.0;
-                uv1[num18].x = mi;
+                vertsq[cursor++] = (short)vertex;
+                emitted += 1.0;
+                uv1[vertex].x = mi;
                 // uv1.y is the running fraction of the node's vertices emitted so far: with 4
                 // vertices it is 0.25, 0.5, 0.75, 1.
-                uv1[num18].y = (float)(num17 / (double)num16);
+                uv1[vertex].y = (float)(emitted / runLength);
             }
-            while (num14 != num15);
-            if (!flag5)
+            while (cursor != runEnd);
+            if (!openListEmpty)
             {
                 openCount = 0;
             }
             // Vertices of this node that can't be reached from the seed through same-node
             // neighbours fill the rest of its run.
-            if (num14 < num15)
+            if (cursor < runEnd)
             {
                 for (int i3 = 0; i3 < vertexCount; i3++)
                 {
-                    if (num14 >= num15)
+                    if (cursor >= runEnd)
                     {
                         break;
                     }
-                    if (vertAttr[i3] == num52 && !marked[i3])
+                    if (vertAttr[i3] == nodeId && !marked[i3])
                     {
-                        array7[num14++] = (short)i3;
-                        num17 += 1.0;
+                        vertsq[cursor++] = (short)i3;
+                        emitted += 1.0;
                         uv1[i3].x = mi;
-                        uv1[i3].y = (float)(num17 / (double)num16);
+                        uv1[i3].y = (float)(emitted / runLength);
                     }
                 }
             }
@@ -718,8 +719,8 @@ internal static class GeometryCore
         // The slot's array is reused by the next shell, so the shell keeps its own copy.
         shell.vertAttr = new int[vertexCount];
         Array.Copy(vertAttr, shell.vertAttr, vertexCount);
-        shell.vertsq = array7;
-        shell.vertsqOffset = array6;
+        shell.vertsq = vertsq;
+        shell.vertsqOffset = vertsqOffset;
         shell.vertexCount = vertexCount;
     }
 
@@ -732,29 +733,29 @@ internal static class GeometryCore
         {
             return -1;
         }
-        int value = RandomTable.Integer(ref seed, openCount);
-        int num = openList[value];
-        opened[num] = false;
-        if (value < openCount - 1)
+        int pick = RandomTable.Integer(ref seed, openCount);
+        int vertex = openList[pick];
+        opened[vertex] = false;
+        if (pick < openCount - 1)
         {
             // Removal shifts the tail down, which keeps the remaining entries in insertion order.
             // A swap-remove would change which vertex a given random draw picks.
-            Array.Copy(openList, value + 1, openList, value, openCount - value - 1);
+            Array.Copy(openList, pick + 1, openList, pick, openCount - pick - 1);
         }
         openCount--;
-        marked[num] = true;
+        marked[vertex] = true;
         for (int j = 0; j < 6; j++)
         {
-            int num2 = vAdjs[num * 6 + j];
+            int neighbour = vAdjs[vertex * 6 + j];
             // A vertex enters the open list at most once per node (opened) and never after it is
             // marked, so openList never holds more than vertexCount entries.
-            if (num2 >= 0 && !marked[num2] && !opened[num2] && vertAttr[num2] == attr)
+            if (neighbour >= 0 && !marked[neighbour] && !opened[neighbour] && vertAttr[neighbour] == attr)
             {
-                openList[openCount++] = num2;
-                opened[num2] = true;
+                openList[openCount++] = neighbour;
+                opened[neighbour] = true;
             }
         }
-        return num;
+        return vertex;
     }
 
     // Returns whether a point (already on the shell's surface) is inside the polygon: ray in the
@@ -764,32 +765,32 @@ internal static class GeometryCore
     private static bool IsPointInShell(VectorLF3 vertex, List<VectorLF3> polygon,
         VectorLF3[] polyn, double[] polynu, VectorLF3 raydir, double radius, int count)
     {
-        int num3 = 0;
+        int crossings = 0;
         for (int i = 0; i < count; i++)
         {
             // Same crossing test as Pass 1 in Generate. The two must stay in step, or winding
             // samples and kept cells will disagree.
-            double num = -(polyn[i].x * vertex.x + polyn[i].y * vertex.y + polyn[i].z * vertex.z) / polynu[i];
-            if (num >= 0.0)
+            double rayDistance = -(polyn[i].x * vertex.x + polyn[i].y * vertex.y + polyn[i].z * vertex.z) / polynu[i];
+            if (rayDistance >= 0.0)
             {
-                VectorLF3 vectorLF = default;
-                vectorLF.x = vertex.x + num * raydir.x;
-                vectorLF.y = vertex.y + num * raydir.y;
-                vectorLF.z = vertex.z + num * raydir.z;
-                VectorLF3 vectorLF2 = new VectorLF3(vectorLF.x, vectorLF.y, vectorLF.z).normalized;
-                vectorLF2.x *= radius;
-                vectorLF2.y *= radius;
-                vectorLF2.z *= radius;
-                VectorLF3 vectorLF3 = polygon[i] - vectorLF2;
-                VectorLF3 vectorLF4 = polygon[(i + 1) % count] - vectorLF2;
-                double num2 = vectorLF3.x * vectorLF4.x + vectorLF3.y * vectorLF4.y + vectorLF3.z * vectorLF4.z;
-                if (num2 < 0.0 || (num2 == 0.0 && vectorLF3.x == 0.0 && vectorLF3.y == 0.0 && vectorLF3.z == 0.0))
+                VectorLF3 hit = default;
+                hit.x = vertex.x + rayDistance * raydir.x;
+                hit.y = vertex.y + rayDistance * raydir.y;
+                hit.z = vertex.z + rayDistance * raydir.z;
+                VectorLF3 hitOnSphere = hit.normalized;
+                hitOnSphere.x *= radius;
+                hitOnSphere.y *= radius;
+                hitOnSphere.z *= radius;
+                VectorLF3 toStart = polygon[i] - hitOnSphere;
+                VectorLF3 toEnd = polygon[(i + 1) % count] - hitOnSphere;
+                double dot = toStart.x * toEnd.x + toStart.y * toEnd.y + toStart.z * toEnd.z;
+                if (dot < 0.0 || (dot == 0.0 && toStart.x == 0.0 && toStart.y == 0.0 && toStart.z == 0.0))
                 {
-                    num3++;
+                    crossings++;
                 }
             }
         }
-        return (num3 & 1) == 1;
+        return (crossings & 1) == 1;
     }
 }
 }
