@@ -190,7 +190,7 @@ namespace DysonShellOptimizer
                 bool parallel = DysonShellOptimizerPlugin.ParallelAcrossShells.Value && shells.Count >= 8;
                 // Because the window is never smaller than ProcessorCount, this works out to
                 // ProcessorCount.
-                var seqOptions = new ParallelOptions { MaxDegreeOfParallelism = Math.Min(Environment.ProcessorCount, Math.Max(1, window)) };
+                var shellOptions = new ParallelOptions { MaxDegreeOfParallelism = Math.Min(Environment.ProcessorCount, Math.Max(1, window)) };
                 double tickToMs = 1000.0 / Stopwatch.Frequency;
 
                 int start = 0;
@@ -200,11 +200,11 @@ namespace DysonShellOptimizer
                     int end = Math.Min(shells.Count, start + window);
                     int count = end - start;
 
-                    var genSw = Stopwatch.GetTimestamp();
+                    var generateStart = Stopwatch.GetTimestamp();
                     if (parallel)
                     {
                         // Each worker rents its own GeometryCore slot.
-                        Parallel.For(0, count, seqOptions, offset =>
+                        Parallel.For(0, count, shellOptions, offset =>
                         {
                             // A slot is rented and returned for every shell, so concurrent
                             // Generate calls never share one. The lambda reads start safely
@@ -224,8 +224,8 @@ namespace DysonShellOptimizer
                         }
                         finally { GeometryCore.ReturnSlot(slot); }
                     }
-                    var modelSw = Stopwatch.GetTimestamp();
-                    long geomTicks = modelSw - genSw;
+                    var modelStart = Stopwatch.GetTimestamp();
+                    long geomTicks = modelStart - generateStart;
                     // Each window is rounded separately, so the total can drift by up to half a
                     // millisecond per window.
                     geomMs += (long)Math.Round(geomTicks * tickToMs);
@@ -233,8 +233,8 @@ namespace DysonShellOptimizer
                     // Main-thread model assembly for this window.
                     for (int offset = 0; offset < count; offset++)
                         shells[start + offset].GenerateModelObjects();
-                    var freeSw = Stopwatch.GetTimestamp();
-                    long modelTicks = freeSw - modelSw;
+                    var freeStart = Stopwatch.GetTimestamp();
+                    long modelTicks = freeStart - modelStart;
                     modelMs += (long)Math.Round(modelTicks * tickToMs);
 
                     // Release the CPU-side vertex copies of this window.
@@ -243,7 +243,7 @@ namespace DysonShellOptimizer
                         for (int offset = 0; offset < count; offset++)
                             FreeGeometry.ReleaseVerticesOnly(shells[start + offset]);
                     }
-                    long freeTicks = Stopwatch.GetTimestamp() - freeSw;
+                    long freeTicks = Stopwatch.GetTimestamp() - freeStart;
                     freeMs += (long)Math.Round(freeTicks * tickToMs);
 
                     if (DysonShellOptimizerPlugin.LogTimings.Value)
